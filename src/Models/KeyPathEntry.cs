@@ -1,0 +1,10 @@
+namespace Fennefen.Gui.Models;
+
+public sealed class KeyPathEntry
+{
+    private readonly bool _isInherited;
+
+    public string Label { get; init; } = "";
+    public string Path { get; init; } = "";
+    public bool IsInherited { init => _isInherited = value; }
+}

@@ -1,0 +1,10 @@
+namespace Fennefen.Gui.ViewModels;
+
+public enum ServerConnectionState
+{
+    Unknown,
+    Connected,
+    Disconnected,
+    Reconnecting,
+    Failed
+}
