@@ -225,6 +225,10 @@ public sealed partial class DeviceModel : ObservableObject
 
     public bool IsBusy => Busy != BusyOp.None;
 
+    public bool IsAttaching => Busy == BusyOp.Attaching;
+
+    public bool IsDetaching => Busy == BusyOp.Detaching;
+
     public bool IsResetting => Busy == BusyOp.Resetting;
 
     public bool IsRequesting => Busy == BusyOp.Requesting;

@@ -34,7 +34,7 @@ public interface IDaemonApi
     /// Busid values match.
     /// </summary>
     Task<List<DaemonAttachment>> ListAttachmentsAsync(CancellationToken ct = default);
-    Task ReconnectServerAsync(string server, bool isIpOrcust = false,
+    Task ReconnectServerAsync(string server, bool force = false,
         CancellationToken ct = default);
 
     // Runtime add/remove of remote servers.

@@ -4,7 +4,7 @@ using Avalonia.Markup.Xaml;
 
 namespace Fennefen.Gui.Views;
 
-public class ConfirmDialog : Window
+public partial class ConfirmDialog : Window
 {
     public ConfirmDialog()
     {

@@ -11,7 +11,7 @@ namespace Fennefen.Gui.Views;
 /// preserving line breaks and copied verbatim — unlike a MessageBox this lets
 /// the user Copy (to the clipboard) everything for a bug report.
 /// </summary>
-public class DiagnosticsWindow : Window
+public partial class DiagnosticsWindow : Window
 {
     public DiagnosticsWindow() => AvaloniaXamlLoader.Load(this);
 

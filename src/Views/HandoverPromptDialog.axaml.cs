@@ -12,7 +12,7 @@ namespace Fennefen.Gui.Views;
 /// for a step that cannot run here.
 /// Auto-denies after the provided timeout so the caller never waits forever.
 /// </summary>
-public class HandoverPromptDialog : Window
+public partial class HandoverPromptDialog : Window
 {
     private DispatcherTimer? _timer;
     private int _secondsLeft;
