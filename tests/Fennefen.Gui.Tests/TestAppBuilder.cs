@@ -1,0 +1,13 @@
+using Avalonia;
+using Avalonia.Headless;
+
+[assembly: AvaloniaTestApplication(typeof(Fennefen.Gui.Tests.TestAppBuilder))]
+
+namespace Fennefen.Gui.Tests;
+
+/// <summary>The program's own App (its styles and resources) on the headless platform.</summary>
+public static class TestAppBuilder
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+}
