@@ -2,6 +2,8 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(Fennefen.Gui.Tests.TestAppBuilder))]
+// Several tests point process-wide environment variables (APPDATA, PATH, ...) at temp folders.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Fennefen.Gui.Tests;
 
