@@ -77,7 +77,7 @@ public sealed partial class ServerListItem : ObservableObject
             try
             {
                 if (Application.Current is { } app &&
-                    app.Resources.TryGetResource(themeKey, app.ActualThemeVariant, out var res) &&
+                    app.TryGetResource(themeKey, app.ActualThemeVariant, out var res) &&
                     res is IBrush themeBrush)
                 {
                     return themeBrush;
