@@ -19,7 +19,6 @@ internal sealed class Daemon
 
     private sealed class Client
     {
-        public int Number;
         public string Name = "";
         public StreamWriter Writer = null!;
         public NamedPipeServerStream Pipe = null!;
@@ -71,8 +70,7 @@ internal sealed class Daemon
         var c = new Client { Pipe = pipe, Writer = new StreamWriter(pipe, new UTF8Encoding(false)) };
         lock (_gate)
         {
-            c.Number = ++_nextClient;
-            c.Name = "client-" + c.Number;
+            c.Name = "client-" + ++_nextClient;
             _clients.Add(c);
         }
         Console.WriteLine($"{c.Name} connected");
@@ -105,7 +103,7 @@ internal sealed class Daemon
     {
         long id = req["id"] is JsonValue v && v.TryGetValue(out long n) ? n : 0;
         string cmd = Str(req, "cmd");
-        Console.WriteLine($"{c.Name}: {cmd}");
+        if (cmd != "server-list") Console.WriteLine($"{c.Name}: {cmd}");  // the GUI polls server-list every second
         switch (cmd)
         {
             case "server-add":
@@ -350,7 +348,7 @@ internal sealed class Daemon
         bool wasConnected = srv.State == "connected";
         var old = srv.Devices;
         srv.Devices = entry?["devices"] is JsonArray arr ? arr.OfType<JsonObject>().Select(d => (JsonObject)d.DeepClone()).ToList() : new();
-        srv.Handover = entry?["handover"]?.GetValue<bool>() ?? true;
+        srv.Handover = entry?["handover"]?.GetValue<bool>() ?? entry != null;
         foreach (var d in old.Where(o => !srv.Devices.Any(n => Str(n, "busid") == Str(o, "busid"))))
         {
             var key = (srv.Name, Str(d, "busid"));
