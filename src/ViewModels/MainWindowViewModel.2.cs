@@ -688,6 +688,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
     public SettingsViewModel CreateSettingsViewModel() =>
         new(_config, _theme, _daemon as DaemonClient);
 
+    /// <summary>
+    /// The daemon's gen-key for the server dialog's "Generate new key…": writes a
+    /// new client key at path and returns its public key (base64).
+    /// </summary>
+    public Task<string> GenerateKeyAsync(string path) => _api is DaemonApi api
+        ? api.GenerateKeyAsync(path)
+        : throw new NotSupportedException("gen-key needs the daemon connection");
+
     // -------------------------------------------------------------------------
     // Device refresh
     // -------------------------------------------------------------------------

@@ -17,6 +17,7 @@ using Avalonia.Platform;
 using Avalonia.Styling;
 using Fennefen.Gui.Localization;
 using Fennefen.Gui.ViewModels;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Fennefen.Gui.Views
 {
@@ -49,10 +50,10 @@ namespace Fennefen.Gui.Views
             SystemDecorations = SystemDecorations.Full;
 
             var refreshKey = new KeyBinding { Gesture = KeyGesture.Parse("Ctrl+R") };
-            refreshKey.Bind(KeyBinding.CommandProperty, new Binding("RefreshCommand"), this);
+            refreshKey.Bind(KeyBinding.CommandProperty, new Binding("DataContext.RefreshCurrentCommand") { Source = this }, this);
             KeyBindings.Add(refreshKey);
             var refreshF5 = new KeyBinding { Gesture = KeyGesture.Parse("F5") };
-            refreshF5.Bind(KeyBinding.CommandProperty, new Binding("RefreshCommand"), this);
+            refreshF5.Bind(KeyBinding.CommandProperty, new Binding("DataContext.RefreshCurrentCommand") { Source = this }, this);
             KeyBindings.Add(refreshF5);
 
             // ---- Sidebar ------------------------------------------------------
@@ -189,7 +190,7 @@ namespace Fennefen.Gui.Views
             // ---- Welcome (no servers yet) ----------------------------------------
             var welcome = new StackPanel
             {
-                [!Visual.IsVisibleProperty] = new Binding("HasNoServers"),
+                [!Visual.IsVisibleProperty] = new Binding("IsEmpty"),
                 Spacing = 24,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,
@@ -275,7 +276,7 @@ namespace Fennefen.Gui.Views
                             },
                             new TextBlock
                             {
-                                [!TextBlock.TextProperty] = new Binding("SelectedServer.Address") { FallbackValue = "" },
+                                [!TextBlock.TextProperty] = new Binding("SelectedServer.HostPort") { FallbackValue = "" },
                                 Classes = { "sm", "secondary" },
                             },
                         }
@@ -285,7 +286,7 @@ namespace Fennefen.Gui.Views
                         [Grid.ColumnProperty] = 1,
                         Classes = { "ghost" },
                         [!Visual.IsVisibleProperty] = new Binding("HasDevices"),
-                        [!Button.CommandProperty] = new Binding("ToggleViewCommand"),
+                        [!Button.CommandProperty] = new Binding("ToggleCompactViewCommand"),
                         Content = new Panel
                         {
                             Children =
@@ -293,12 +294,12 @@ namespace Fennefen.Gui.Views
                                 Tr(new TextBlock
                                 {
                                     Classes = { "sm" },
-                                    [!Visual.IsVisibleProperty] = new Binding("!IsCompactView"),
+                                    [!Visual.IsVisibleProperty] = new Binding("!UseCompactView"),
                                 }, TextBlock.TextProperty, "Main_ViewCompact"),
                                 Tr(new TextBlock
                                 {
                                     Classes = { "sm" },
-                                    [!Visual.IsVisibleProperty] = new Binding("IsCompactView"),
+                                    [!Visual.IsVisibleProperty] = new Binding("UseCompactView"),
                                 }, TextBlock.TextProperty, "Main_ViewCards"),
                             }
                         },
@@ -309,7 +310,7 @@ namespace Fennefen.Gui.Views
             var loading = new StackPanel
             {
                 [DockPanel.DockProperty] = Dock.Top,
-                [!Visual.IsVisibleProperty] = new Binding("IsLoading"),
+                [!Visual.IsVisibleProperty] = new Binding("IsLoadingDevices"),
                 VerticalAlignment = VerticalAlignment.Center,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 Spacing = 12,
@@ -324,7 +325,7 @@ namespace Fennefen.Gui.Views
             var loadFailed = new Border
             {
                 [DockPanel.DockProperty] = Dock.Top,
-                [!Visual.IsVisibleProperty] = new Binding("HasLoadError"),
+                [!Visual.IsVisibleProperty] = new Binding("HasFatalError"),
                 Classes = { "card" },
                 [!Border.BorderBrushProperty] = new DynamicResourceExtension("StatusDanger"),
                 VerticalAlignment = VerticalAlignment.Top,
@@ -336,7 +337,7 @@ namespace Fennefen.Gui.Views
                         Tr(new TextBlock { Classes = { "base", "semibold" } }, TextBlock.TextProperty, "Main_LoadFailed"),
                         new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("ErrorMessage"),
+                            [!TextBlock.TextProperty] = new Binding("DevicesErrorText"),
                             Classes = { "sm", "secondary" },
                             TextWrapping = TextWrapping.Wrap,
                         },
@@ -345,13 +346,13 @@ namespace Fennefen.Gui.Views
             };
 
             var rebootRequired = CreateDangerBanner("RebootRequired", "Main_RebootRequiredTitle",
-                Tr(new TextBlock(), TextBlock.TextProperty, "Main_RebootRequiredBanner"));
+                new TextBlock { [!TextBlock.TextProperty] = new Binding("RebootRequiredText") });
 
-            var engineHeld = CreateDangerBanner("EngineHeld", "Main_EngineHeldTitle",
-                new TextBlock { [!TextBlock.TextProperty] = new Binding("EngineHeldMessage") });
+            var engineHeld = CreateDangerBanner("IsEngineHeld", "Main_EngineHeldTitle",
+                new TextBlock { [!TextBlock.TextProperty] = new Binding("EngineHeldBanner") });
 
-            var staleDevices = CreateDangerBanner("DevicesStale", "Main_StaleDevices",
-                new TextBlock { [!TextBlock.TextProperty] = new Binding("ErrorMessage") });
+            var staleDevices = CreateDangerBanner("HasStaleDevices", "Main_StaleDevices",
+                new TextBlock { [!TextBlock.TextProperty] = new Binding("DevicesErrorText") });
 
             var noUpdates = new Border
             {
@@ -368,9 +369,9 @@ namespace Fennefen.Gui.Views
                     Converter = BoolConverters.And,
                     Bindings =
                     {
-                        new Binding("SelectedServer.HasNoUpdates") { FallbackValue = "False" },
-                        new Binding("HasDevices") { FallbackValue = "False" },
-                        new Binding("!DevicesStale") { FallbackValue = "True" },
+                        new Binding("SelectedServer.IsDataStale") { FallbackValue = false },
+                        new Binding("HasDevices") { FallbackValue = false },
+                        new Binding("!HasStaleDevices") { FallbackValue = true },
                     }
                 },
                 Child = new Grid
@@ -403,7 +404,7 @@ namespace Fennefen.Gui.Views
                         {
                             [Grid.ColumnProperty] = 2,
                             Classes = { "ghost" },
-                            [!Button.CommandProperty] = new Binding("RefreshCommand"),
+                            [!Button.CommandProperty] = new Binding("RefreshCurrentCommand"),
                             VerticalAlignment = VerticalAlignment.Center,
                             Padding = new Thickness(12, 6, 12, 6),
                             Content = new TextBlock { Text = "↻ Refresh", Classes = { "sm" } },
@@ -414,7 +415,7 @@ namespace Fennefen.Gui.Views
 
             var noDevices = new StackPanel
             {
-                [!Visual.IsVisibleProperty] = new Binding("ShowNoDevices"),
+                [!Visual.IsVisibleProperty] = new Binding("SelectedIsEmpty"),
                 VerticalAlignment = VerticalAlignment.Center,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 Spacing = 12,
@@ -444,16 +445,16 @@ namespace Fennefen.Gui.Views
             };
 
             var cardsView = CreateDeviceScroller(
-                new Binding("!IsCompactView"),
+                new Binding("!UseCompactView"),
                 new FuncDataTemplate<DeviceGroup>((_, _) => BuildDeviceGroupCards()));
 
             var compactView = CreateDeviceScroller(
-                new Binding("IsCompactView"),
+                new Binding("UseCompactView"),
                 new FuncDataTemplate<DeviceGroup>((_, _) => BuildDeviceGroupCompact()));
 
             var devices = new DockPanel
             {
-                [!Visual.IsVisibleProperty] = new Binding("!HasNoServers"),
+                [!Visual.IsVisibleProperty] = new Binding("!IsEmpty"),
                 LastChildFill = true,
                 Children =
                 {
@@ -493,7 +494,7 @@ namespace Fennefen.Gui.Views
                         new TextBlock
                         {
                             [Grid.ColumnProperty] = 0,
-                            [!TextBlock.TextProperty] = new Binding("ConnectionSummary"),
+                            [!TextBlock.TextProperty] = new Binding("ModeLabel"),
                             Classes = { "xs", "secondary" },
                             VerticalAlignment = VerticalAlignment.Center,
                             TextTrimming = TextTrimming.CharacterEllipsis,
@@ -501,11 +502,11 @@ namespace Fennefen.Gui.Views
                         new SelectableTextBlock
                         {
                             [Grid.ColumnProperty] = 1,
-                            [!TextBlock.TextProperty] = new Binding("BuildVersion"),
+                            [!TextBlock.TextProperty] = new Binding("AppVersion"),
                             Classes = { "xs", "muted", "mono" },
                             VerticalAlignment = VerticalAlignment.Center,
                             Margin = new Thickness(0, 0, 12, 0),
-                            [!ToolTip.TipProperty] = new Binding("BuildVersion")
+                            [!ToolTip.TipProperty] = new Binding("AppVersion")
                             {
                                 StringFormat = (string?)new TrExtension("Main_BuildFmt").ProvideValue(NoServices),
                             },
@@ -516,7 +517,7 @@ namespace Fennefen.Gui.Views
                             Classes = { "icon" },
                             Width = 28,
                             Height = 28,
-                            [!Button.CommandProperty] = new Binding("ShowConnectionDetailsCommand"),
+                            [!Button.CommandProperty] = new Binding("ShowDiagnosticsCommand"),
                             Content = new TextBlock { Text = "ⓘ", FontSize = 14, Classes = { "secondary" } },
                         }, ToolTip.TipProperty, "Main_ConnDetails"),
                     }
@@ -667,7 +668,7 @@ namespace Fennefen.Gui.Views
         {
             var items = new ItemsControl
             {
-                [!ItemsControl.ItemsSourceProperty] = new Binding("DeviceGroups"),
+                [!ItemsControl.ItemsSourceProperty] = new Binding("GroupedDevices"),
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 ItemTemplate = itemTemplate,
             };
@@ -690,7 +691,7 @@ namespace Fennefen.Gui.Views
                 },
                 Content = items,
             };
-            scroller.BindClass("stale", new Binding("DevicesStale"), null!);
+            scroller.BindClass("stale", new Binding("HasStaleDevices"), null!);
             scroller.Styles.Add(new Style(x => x.OfType<ScrollViewer>().Class("stale"))
             {
                 Setters = { new Setter(Visual.OpacityProperty, 0.55) }
@@ -706,11 +707,6 @@ namespace Fennefen.Gui.Views
             else
                 target.SetValue(property, value);
             return target;
-        }
-
-        private sealed class EmptyServiceProvider : IServiceProvider
-        {
-            public object? GetService(Type serviceType) => null;
         }
     }
 }

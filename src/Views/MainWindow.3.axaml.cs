@@ -12,7 +12,7 @@ namespace Fennefen.Gui.Views;
 
 public partial class MainWindow : Window
 {
-    private Control BuildServerItem()
+    private Control BuildServerListItem()
     {
         var grid = new Grid
         {
@@ -39,9 +39,9 @@ public partial class MainWindow : Window
             Height = 7
         };
         row.Children.Add(status);
-        status.Bind(Shape.FillProperty, new Binding("StatusBrush"));
+        status.Bind(Shape.FillProperty, new Binding("StateBrush"));
         status.VerticalAlignment = VerticalAlignment.Center;
-        status.Bind(ToolTip.TipProperty, new Binding("StatusText"));
+        status.Bind(ToolTip.TipProperty, new Binding("StateTooltip"));
 
         var texts = new StackPanel
         {
@@ -59,7 +59,7 @@ public partial class MainWindow : Window
 
         var address = new TextBlock();
         texts.Children.Add(address);
-        address.Bind(TextBlock.TextProperty, new Binding("Address"));
+        address.Bind(TextBlock.TextProperty, new Binding("HostPort"));
         address.Classes.Add("xs");
         address.Classes.Add("muted");
         address.Classes.Add("mono");

@@ -10,6 +10,7 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Fennefen.Gui.Localization;
+using Fennefen.Gui.Models;
 using Fennefen.Gui.ViewModels;
 using Ellipse = Avalonia.Controls.Shapes.Ellipse;
 using ShapePath = Avalonia.Controls.Shapes.Path;
@@ -21,10 +22,51 @@ public partial class MainWindow : Window
 {
     private const string SpinnerArc = "M12 3 A 9 9 0 1 1 3 12";
 
-    private async void OnPrefillCacheClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    /// <summary>DeviceModel.IconPath (path markup) as the Geometry that Path.Data takes.</summary>
+    private static readonly IValueConverter IconGeometry =
+        new FuncValueConverter<string?, Geometry?>(path => string.IsNullOrEmpty(path) ? null : Geometry.Parse(path));
+
+    /// <summary>One device group as cards: its title, its device count, a card per device.</summary>
+    private Control BuildDeviceGroupCards() => BuildDeviceGroup(BuildDeviceCard);
+
+    /// <summary>The same group as compact rows.</summary>
+    private Control BuildDeviceGroupCompact() => BuildDeviceGroup(BuildDeviceRow);
+
+    private static Control BuildDeviceGroup(Func<Control> buildDevice)
     {
-        if (DataContext is MainWindowViewModel vm)
-            await vm.PrefillCacheAsync();
+        var group = new StackPanel
+        {
+            Spacing = 8,
+            Margin = new Thickness(0, 0, 0, 16),
+        };
+
+        var header = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 8,
+        };
+        group.Children.Add(header);
+
+        var title = new TextBlock();
+        title.Bind(TextBlock.TextProperty, new Binding("DisplayTitle"));
+        title.Classes.Add("sm");
+        title.Classes.Add("semibold");
+        header.Children.Add(title);
+
+        var count = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        count.Bind(TextBlock.TextProperty, new Binding("Devices.Count") { Converter = DeviceCountLabelConverter.Instance });
+        count.Classes.Add("xs");
+        count.Classes.Add("muted");
+        header.Children.Add(count);
+
+        var devices = new ItemsControl
+        {
+            ItemTemplate = new FuncDataTemplate<DeviceModel>((_, _) => buildDevice()),
+        };
+        devices.Bind(ItemsControl.ItemsSourceProperty, new Binding("Devices"));
+        group.Children.Add(devices);
+
+        return group;
     }
 
     /// <summary>设备卡片:端口、图标、名称与状态、标签以及各操作按钮。</summary>
@@ -49,9 +91,9 @@ public partial class MainWindow : Window
         grid.Children.Add(BuildTagList());
         grid.Children.Add(BuildResetButton());
         grid.Children.Add(BuildAutoCheckBox());
-        grid.Children.Add(BuildActionButton("primary", "CanAttach", "AttachCommand", "Main_Attach", null, "IsBusy", "TextOnAccent", "TextOnAccent"));
-        grid.Children.Add(BuildActionButton("primary", "CanRequest", "RequestCommand", "Main_Request", "Main_RequestTip", "IsRequesting", "TextOnAccent", "TextOnAccent"));
-        grid.Children.Add(BuildActionButton("danger", "IsAttached", "DetachCommand", "Main_Detach", null, "IsBusy", null, "StatusDanger"));
+        grid.Children.Add(BuildActionButton("primary", "ShowAttachButton", "AttachCommand", "Main_Attach", null, "IsBusy", "TextOnAccent", "TextOnAccent"));
+        grid.Children.Add(BuildActionButton("primary", "ShowHandoverRequest", "HandoverRequestCommand", "Main_Request", "Main_RequestTip", "IsRequesting", "TextOnAccent", "TextOnAccent"));
+        grid.Children.Add(BuildActionButton("danger", "Attached", "DetachCommand", "Main_Detach", null, "IsBusy", null, "StatusDanger"));
 
         return card;
     }
@@ -66,8 +108,8 @@ public partial class MainWindow : Window
             Margin = new Thickness(0, 0, 10, 0),
         };
         Grid.SetColumn(port, 0);
-        port.Bind(TextBlock.TextProperty, new Binding("PortLabel"));
-        port.Bind(Visual.IsVisibleProperty, new Binding("ShowPort"));
+        port.Bind(TextBlock.TextProperty, new Binding("PortNumberDisplay"));
+        port.Bind(Visual.IsVisibleProperty, new Binding("HasPortNumber"));
         port.Classes.Add("sm");
         port.Classes.Add("semibold");
         BindResource(port, TextBlock.ForegroundProperty, "TextSecondary");
@@ -86,7 +128,7 @@ public partial class MainWindow : Window
         };
         Grid.SetColumn(iconBox, 1);
         BindResource(iconBox, Border.BackgroundProperty, "AccentSubtle");
-        iconBox.Bind(ToolTip.TipProperty, new Binding("DeviceTooltip"));
+        iconBox.Bind(ToolTip.TipProperty, new Binding("DetailsTooltip"));
 
         var layers = new Panel();
         iconBox.Child = layers;
@@ -102,7 +144,7 @@ public partial class MainWindow : Window
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        icon.Bind(ShapePath.DataProperty, new Binding("IconGeometry"));
+        icon.Bind(ShapePath.DataProperty, new Binding("IconPath") { Converter = IconGeometry });
         BindResource(icon, Shape.StrokeProperty, "Accent");
         layers.Children.Add(icon);
 
@@ -166,8 +208,8 @@ public partial class MainWindow : Window
             Height = 8,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        stateDot.BindClass("attached", new Binding("IsAttached"), null!);
-        stateDot.BindClass("available", new Binding("!IsAttached"), null!);
+        stateDot.BindClass("attached", new Binding("Attached"), null!);
+        stateDot.BindClass("available", new Binding("!Attached"), null!);
         stateDot.Styles.Add(new Style(x => x.OfType<Ellipse>().Class("attached"))
         {
             Setters = { new Setter(Shape.FillProperty, new DynamicResourceExtension("StatusSuccess")) },
@@ -192,8 +234,8 @@ public partial class MainWindow : Window
             Converter = BoolConverters.And,
             Bindings =
             {
-                new Binding("IsInUseElsewhere"),
-                new Binding("!IsAttached"),
+                new Binding("InUseRemotely"),
+                new Binding("!Attached"),
             },
         });
         headline.Children.Add(ownerBadge);
@@ -216,7 +258,7 @@ public partial class MainWindow : Window
         badgeContent.Children.Add(badgeDot);
 
         var owner = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        owner.Bind(TextBlock.TextProperty, new Binding("OwnerText"));
+        owner.Bind(TextBlock.TextProperty, new Binding("InUseStatusText"));
         owner.Classes.Add("xs");
         owner.Classes.Add("medium");
         owner.Classes.Add("secondary");
@@ -243,12 +285,43 @@ public partial class MainWindow : Window
             ItemsPanel = BuildTagsPanelTemplate(),
             ItemTemplate = BuildTagTemplate(),
         };
-        tags.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tags"));
+        tags.Bind(ItemsControl.ItemsSourceProperty, new Binding("TagList"));
         tags.Bind(Visual.IsVisibleProperty, new Binding("HasTags"));
         column.Children.Add(tags);
 
         return column;
     }
+
+    /// <summary>Tag chips side by side (card and compact row).</summary>
+    private static ITemplate<Panel?> BuildTagsPanelTemplate() =>
+        new FuncTemplate<Panel?>(() => new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 4,
+        });
+
+    /// <summary>One tag chip bound to the tag string.</summary>
+    private static IDataTemplate BuildTagTemplate() =>
+        new FuncDataTemplate<string>((_, _) =>
+        {
+            var chip = new Border
+            {
+                CornerRadius = new CornerRadius(6),
+                BorderThickness = new Thickness(1),
+                Padding = new Thickness(6, 1, 6, 1),
+                VerticalAlignment = VerticalAlignment.Center,
+            };
+            BindResource(chip, Border.BackgroundProperty, "SurfaceAlt");
+            BindResource(chip, Border.BorderBrushProperty, "BorderSubtle");
+
+            var text = new TextBlock();
+            text.Bind(TextBlock.TextProperty, new Binding());
+            text.Classes.Add("xs");
+            text.Classes.Add("secondary");
+            chip.Child = text;
+
+            return chip;
+        });
 
     private static Control BuildResetButton()
     {
@@ -261,8 +334,8 @@ public partial class MainWindow : Window
             BorderThickness = new Thickness(0),
         };
         Grid.SetColumn(reset, 4);
-        reset.Bind(Visual.IsVisibleProperty, new Binding("CanReset"));
-        reset.Bind(Button.CommandProperty, new Binding("ResetCommand"));
+        reset.Bind(Visual.IsVisibleProperty, new Binding("PowerResetAllowed"));
+        reset.Bind(Button.CommandProperty, new Binding("PowerResetCommand"));
         SetLocalized(reset, ToolTip.TipProperty, "Main_ResetTip");
 
         var layers = new Panel();

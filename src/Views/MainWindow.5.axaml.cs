@@ -19,19 +19,13 @@ using Fennefen.Gui.Services;
 using Fennefen.Gui.ViewModels;
 using System;
 using System.ComponentModel;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Fennefen.Gui.Views;
 
 public partial class MainWindow : Window
 {
     private const string SpinnerGeometry = "M12 3 A 9 9 0 1 1 3 12";
-
-    private async void OnPrefillCacheClick(object? sender, RoutedEventArgs e)
-    {
-        if (!DevicesPanelBackend.IsAvailable) return;
-        if (ViewModel.PrefillCacheCommand.CanExecute(null))
-            ViewModel.PrefillCacheCommand.Execute(null);
-    }
 
     /// <summary>
     /// Builds one row of the device list: port, icon, status dot, name with tags,
@@ -62,8 +56,8 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(port, 0);
-        port.Bind(TextBlock.TextProperty, new Binding("PortLabel"));
-        port.Bind(Visual.IsVisibleProperty, new Binding("HasPort"));
+        port.Bind(TextBlock.TextProperty, new Binding("PortNumberDisplay"));
+        port.Bind(Visual.IsVisibleProperty, new Binding("HasPortNumber"));
         port.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("TextSecondary"));
         SetLocalized(port, ToolTip.TipProperty, "Main_PortTip");
         grid.Children.Add(port);
@@ -75,7 +69,7 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(icon, 1);
-        icon.Bind(ToolTip.TipProperty, new Binding("IconTip"));
+        icon.Bind(ToolTip.TipProperty, new Binding("DetailsTooltip"));
         var iconPath = new Path
         {
             StrokeThickness = 1.8,
@@ -87,7 +81,7 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Center
         };
-        iconPath.Bind(Path.DataProperty, new Binding("IconGeometry"));
+        iconPath.Bind(Path.DataProperty, new Binding("IconPath") { Converter = IconGeometry });
         iconPath.Bind(Shape.StrokeProperty, new DynamicResourceExtension("TextSecondary"));
         icon.Child = iconPath;
         grid.Children.Add(icon);
@@ -101,8 +95,8 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(dot, 2);
-        dot.BindClass("attached", new Binding("IsAttached"), null);
-        dot.BindClass("available", new Binding("!IsAttached"), null);
+        dot.BindClass("attached", new Binding("Attached"), null);
+        dot.BindClass("available", new Binding("!Attached"), null);
         dot.Styles.Add(new Style(x => x.OfType<Ellipse>().Class("attached"))
         {
             Setters = { new Setter(Shape.FillProperty, new DynamicResourceExtension("StatusSuccess")) }
@@ -161,10 +155,10 @@ public partial class MainWindow : Window
         var tags = new ItemsControl
         {
             VerticalAlignment = VerticalAlignment.Center,
-            ItemsPanel = new FuncTemplate<Panel?>(BuildTagsPanel),
-            ItemTemplate = new FuncDataTemplate<string>((_, _) => BuildTagChip())
+            ItemsPanel = BuildTagsPanelTemplate(),
+            ItemTemplate = BuildTagTemplate()
         };
-        tags.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tags"));
+        tags.Bind(ItemsControl.ItemsSourceProperty, new Binding("TagList"));
         tags.Bind(Visual.IsVisibleProperty, new Binding("HasTags"));
         info.Children.Add(tags);
 
@@ -174,11 +168,11 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        status.Bind(TextBlock.TextProperty, new Binding("InUseStatusText"));
         status.Bind(Visual.IsVisibleProperty, new MultiBinding
         {
             Converter = BoolConverters.And,
-            Bindings = { new Binding("HasStatusText"), new Binding("!IsAttached") }
+            Bindings = { new Binding("InUseRemotely"), new Binding("!Attached") }
         });
         info.Children.Add(status);
         grid.Children.Add(info);
@@ -193,8 +187,8 @@ public partial class MainWindow : Window
             BorderThickness = new Thickness(0)
         };
         Grid.SetColumn(reset, 6);
-        reset.Bind(Visual.IsVisibleProperty, new Binding("CanReset"));
-        reset.Bind(Button.CommandProperty, new Binding("ResetCommand"));
+        reset.Bind(Visual.IsVisibleProperty, new Binding("PowerResetAllowed"));
+        reset.Bind(Button.CommandProperty, new Binding("PowerResetCommand"));
         SetLocalized(reset, ToolTip.TipProperty, "Main_ResetTip");
         var resetIcon = new Path
         {
@@ -229,7 +223,7 @@ public partial class MainWindow : Window
         grid.Children.Add(auto);
 
         // Attach
-        var attach = CreateActionButton("primary", "CanAttach", "AttachCommand");
+        var attach = CreateActionButton("primary", "ShowAttachButton", "AttachCommand");
         var attachText = new TextBlock { Classes = { "xs" } };
         SetLocalized(attachText, TextBlock.TextProperty, "Main_Attach");
         attachText.Bind(Visual.IsVisibleProperty, new Binding("!IsBusy"));
@@ -241,7 +235,7 @@ public partial class MainWindow : Window
         grid.Children.Add(attach);
 
         // Request
-        var request = CreateActionButton("primary", "CanRequest", "RequestCommand");
+        var request = CreateActionButton("primary", "ShowHandoverRequest", "HandoverRequestCommand");
         SetLocalized(request, ToolTip.TipProperty, "Main_RequestTip");
         var requestText = new TextBlock { Classes = { "xs" } };
         SetLocalized(requestText, TextBlock.TextProperty, "Main_Request");
@@ -254,7 +248,7 @@ public partial class MainWindow : Window
         grid.Children.Add(request);
 
         // Detach
-        var detach = CreateActionButton("danger", "IsAttached", "DetachCommand");
+        var detach = CreateActionButton("danger", "Attached", "DetachCommand");
         var detachText = new TextBlock { Classes = { "xs" } };
         SetLocalized(detachText, TextBlock.TextProperty, "Main_Detach");
         detachText.Bind(Visual.IsVisibleProperty, new Binding("!IsBusy"));
@@ -297,14 +291,5 @@ public partial class MainWindow : Window
         spinner.Bind(Visual.IsVisibleProperty, new Binding(isVisiblePath));
         spinner.Bind(Shape.StrokeProperty, new DynamicResourceExtension(strokeResource));
         return spinner;
-    }
-
-    private static void SetLocalized(AvaloniaObject target, AvaloniaProperty property, string key)
-    {
-        object? value = new TrExtension(key).ProvideValue(null!);
-        if (value is IBinding binding)
-            target.Bind(property, binding);
-        else
-            target.SetValue(property, value);
     }
 }

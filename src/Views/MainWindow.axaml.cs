@@ -85,7 +85,7 @@ public partial class MainWindow : Window
         Hide();
     }
 
-    private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
+    private void InitializeComponent() => BuildLayout();
 
     private void OnToastDismissClick(object? sender, RoutedEventArgs e)
     {
@@ -145,7 +145,11 @@ public partial class MainWindow : Window
         try
         {
             var editorVm = new ServerEditorViewModel(e.ExistingServer);
-            var window = new ServerEditorWindow { DataContext = editorVm };
+            var window = new ServerEditorWindow
+            {
+                DataContext = editorVm,
+                GenerateKey = _boundVm is null ? null : _boundVm.GenerateKeyAsync,
+            };
             var result = await window.ShowDialog<object?>(this);
             e.Completion.SetResult(result as ServerModel);
         }
