@@ -291,7 +291,7 @@ internal static partial class AppInstaller
 		}
 	}
 
-	private static string QueryService(string name)
+	internal static string QueryService(string name)
 	{
 		string sc = Path.Combine(
 			Environment.GetFolderPath(Environment.SpecialFolder.Windows),

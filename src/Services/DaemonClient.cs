@@ -38,6 +38,10 @@ public sealed class DaemonClient : IDaemonClient, IDisposable
     // bringing the engine up while the desktop is locked.
     public bool UserExplicitStop { get; set; }
     public bool SessionAway { get; set; }
+    // Set by App while a staged driver switch waits for its reboot (or has
+    // failed): StartAsync then only connects, it neither hosts the engine
+    // nor spawns the daemon.
+    public static bool HoldForDriverSwitch { get; set; }
     // True when the config has [daemon] mode = service: the daemon runs as the
     // fennefen-daemon service and this GUI is a client. Set in StartAsyncImpl
     // before any probe.
@@ -219,7 +223,7 @@ public sealed class DaemonClient : IDaemonClient, IDisposable
             PipeName = "fennefen";
             ServiceController.Status svcState = ServiceController.QueryStatus("fennefen-daemon");
             Logger.Log("StartAsync: service mode, service status = {0}", svcState);
-            if (svcState == ServiceController.Status.NotFound)
+            if (svcState == ServiceController.Status.NotInstalled)
             {
                 ServiceMissing = true;
                 SetStatus(Localization.L.T("Status_ServiceNotInstalled"));
@@ -249,6 +253,10 @@ public sealed class DaemonClient : IDaemonClient, IDisposable
             if (SessionAway)
             {
                 Logger.Log("StartAsync: session is away — not bringing the engine up");
+            }
+            else if (HoldForDriverSwitch)
+            {
+                Logger.Log("StartAsync: driver switch pending — not bringing the engine up, connect only");
             }
             else if (IsDaemonAlive())
             {

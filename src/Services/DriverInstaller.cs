@@ -910,7 +910,7 @@ internal static partial class DriverInstaller
     /// 1 = interface not published, 4 = a foreign generation answers,
     /// -1 = the probe could not be run; anything else is an unknown state.
     /// </summary>
-    private static int VhciProbe()
+    internal static int VhciProbe()
     {
         // No executable gives -1, which the assessment treats as an unknown state.
         string exe = ServiceManager.Resolve();

@@ -103,6 +103,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
     [ObservableProperty]
     private bool _rebootRequired;
 
+    // The reboot banner's text: the plain reboot notice, or App's
+    // driver-switch notice while the engine is held for that reboot.
+    [ObservableProperty]
+    private string _rebootRequiredText = L.T("Main_RebootRequiredBanner");
+
     [ObservableProperty]
     private bool _isLoadingDevices;
 
