@@ -94,6 +94,66 @@ internal static partial class AppInstaller
 		return rc;
 	}
 
+	/// <summary>
+	/// The counterpart of Uninstall: the service is stopped so its files can be replaced, the
+	/// embedded payload goes to the install dir, then the driver setup runs. Returns SetupDriver's
+	/// result (0, 3010 reboot required, else failed).
+	/// </summary>
+	private static int Install()
+	{
+		Emit("fennefen: installing client (payload + drivers)");
+		if (!HasEmbeddedPayload())
+			return Fail("this build carries no embedded payload (local/dev build) — nothing to install");
+
+		string sc = Path.Combine(
+			Environment.GetFolderPath(Environment.SpecialFolder.Windows),
+			"System32", "sc.exe");
+		string state = QueryService("fennefen-daemon");
+		bool wasRunning = state != "stopped" && state != "not installed";
+		if (wasRunning)
+		{
+			Emit($"stopping service fennefen-daemon ({state}) to replace its files");
+			RunTool(sc, "stop fennefen-daemon");
+			if (!WaitForServiceStopped("fennefen-daemon", ServiceStopTimeout))
+				Emit($"warn: fennefen-daemon did not stop within {ServiceStopTimeout.TotalSeconds:0}s — files in use may not be replaced");
+		}
+
+		int rc;
+		try
+		{
+			ExtractPayload();
+			Emit($"payload installed in {InstallDir}");
+			rc = SetupDriver();
+		}
+		catch (Exception ex)
+		{
+			rc = Fail($"install failed: {ex.Message}");
+		}
+		// The service this install stopped comes back, on the new files when they were written.
+		if (wasRunning) RunTool(sc, "start fennefen-daemon");
+		if (rc == 0 || rc == 3010)
+			Emit(rc == 3010 ? "install complete — REBOOT required to finish" : "install complete");
+		return rc;
+	}
+
+	/// <summary>
+	/// Create or re-secure the driver-state folder that holds the pending driver-switch marker
+	/// (DriverSwitchMarker.Dir): only SYSTEM and Administrators may change it. A failure is only
+	/// a warning; the marker writes check the folder again.
+	/// </summary>
+	private static void EnsureStateDirAcl()
+	{
+		try
+		{
+			DriverSwitchMarker.EnsureDirectorySecurity();
+			Emit($"driver-state folder secured: {DriverSwitchMarker.Dir}");
+		}
+		catch (Exception ex)
+		{
+			Emit($"warn: could not secure {DriverSwitchMarker.Dir}: {ex.Message}");
+		}
+	}
+
 	private static string? FindDaemon()
 	{
 		string sibling = Path.Combine(AppContext.BaseDirectory, "fennefen-win.exe");

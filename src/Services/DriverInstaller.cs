@@ -844,6 +844,40 @@ internal static partial class DriverInstaller
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "pnputil.exe");
 
     /// <summary>
+    /// Run pnputil.exe with <paramref name="args"/>, its output going to the log only. Returns
+    /// pnputil's exit code (0 and 259 done, 3010 done after a reboot, -805306369 a wedged device
+    /// stack), -2 when it did not finish within PnputilTimeout and was killed (the callers treat
+    /// that as wedged too), and -1 when it could not be started.
+    /// </summary>
+    private static int RunPnputil(string args)
+    {
+        var r = ProcessRunner.Run(new ProcessStartInfo
+        {
+            FileName = PnputilPath(),
+            Arguments = args,
+            UseShellExecute = false,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            CreateNoWindow = true
+        }, PnputilTimeout);
+        if (!string.IsNullOrWhiteSpace(r.StdOut))
+            LogOnly(r.StdOut.Trim());
+        if (!string.IsNullOrWhiteSpace(r.StdErr))
+            LogOnly(r.StdErr.Trim());
+        if (r.TimedOut)
+        {
+            Emit($"warn: pnputil {args} did not finish in {PnputilTimeout.TotalMinutes:0} min — killed it");
+            return -2;
+        }
+        if (r.StartError is not null)
+        {
+            Emit($"ERROR: could not run pnputil {args}: {r.StartError}");
+            return -1;
+        }
+        return r.ExitCode;
+    }
+
+    /// <summary>
     /// True when the INF's [Version] section names one of our catalogs
     /// (usbip2_ude.cat or usbip2_filter.cat).
     /// </summary>
@@ -932,6 +966,45 @@ internal static partial class DriverInstaller
         // logged here.
         if (r.TimedOut || r.StartError is not null) return -1;
         return r.ExitCode;
+    }
+
+    /// <summary>
+    /// Ask the daemon executable to detach every imported device before packages are removed
+    /// (<paramref name="context"/> names the caller in the messages). Clear only when
+    /// <c>detach-all</c> exits 0 within DetachTimeout, meaning nothing is left attached; no
+    /// executable, a failure or a timeout leaves live devices possible, which is Unknown.
+    /// </summary>
+    private static DetachOutcome TryDetachAll(string context)
+    {
+        string? exe = ServiceManager.Resolve();
+        if (exe is null)
+        {
+            Emit($"{context}: fennefen-win.exe not found — cannot detach imported devices first");
+            return DetachOutcome.Unknown;
+        }
+
+        var r = ProcessRunner.Run(new ProcessStartInfo
+        {
+            FileName = exe,
+            Arguments = "detach-all",
+            UseShellExecute = false,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            CreateNoWindow = true
+        }, DetachTimeout);
+        if (!string.IsNullOrWhiteSpace(r.StdOut))
+            LogOnly(r.StdOut.Trim());
+        if (!string.IsNullOrWhiteSpace(r.StdErr))
+            LogOnly(r.StdErr.Trim());
+        if (!r.TimedOut && r.StartError is null && r.ExitCode == 0)
+        {
+            Emit($"{context}: every imported device detached");
+            return DetachOutcome.Clear;
+        }
+        Emit(r.TimedOut
+            ? $"{context}: detach-all did not finish in {DetachTimeout.TotalSeconds:0}s — live devices not ruled out"
+            : $"{context}: detach-all returned rc={r.ExitCode} — live devices not ruled out");
+        return DetachOutcome.Unknown;
     }
 
     /// <summary>
