@@ -197,7 +197,7 @@ public partial class MainWindow : Window
         summary.Children.Add(headline);
 
         var name = new TextBlock();
-        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
         name.Classes.Add("base");
         name.Classes.Add("semibold");
         headline.Children.Add(name);
