@@ -109,8 +109,7 @@ internal static partial class AppInstaller
 			Environment.GetFolderPath(Environment.SpecialFolder.Windows),
 			"System32", "sc.exe");
 		string state = QueryService("fennefen-daemon");
-		bool wasRunning = state != "stopped" && state != "not installed";
-		if (wasRunning)
+		if (state != "stopped" && state != "not installed")
 		{
 			Emit($"stopping service fennefen-daemon ({state}) to replace its files");
 			RunTool(sc, "stop fennefen-daemon");
@@ -129,8 +128,6 @@ internal static partial class AppInstaller
 		{
 			rc = Fail($"install failed: {ex.Message}");
 		}
-		// The service this install stopped comes back, on the new files when they were written.
-		if (wasRunning) RunTool(sc, "start fennefen-daemon");
 		if (rc == 0 || rc == 3010)
 			Emit(rc == 3010 ? "install complete — REBOOT required to finish" : "install complete");
 		return rc;
