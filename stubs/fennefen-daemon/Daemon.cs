@@ -271,7 +271,7 @@ internal sealed class Daemon
                     _holders[key] = handover.Requester;
                     Send(c, AttachState(key, "detached", 0, "handover"));
                     Send(handover.Requester, AttachState(key, "ready", 0, "handover"));
-                    StateChanged(key, handover.Requester, c);
+                    StateChanged(key, handover.Requester);
                 }
                 Send(handover.Requester, HandoverResult(key, approve ? 1 : 2));
                 return;
