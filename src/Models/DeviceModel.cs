@@ -101,7 +101,7 @@ public sealed partial class DeviceModel : ObservableObject
 
     /// <summary>
     /// USB port number taken from an <see cref="Alias"/> of the form
-    /// <c>N-…</c> — just the number; empty when the alias has no such prefix.
+    /// <c>hub-N</c> — just the number; empty when the alias has no such suffix.
     /// </summary>
     public string PortNumberDisplay
     {
@@ -114,7 +114,7 @@ public sealed partial class DeviceModel : ObservableObject
 
             var dashIdx = Alias.IndexOf('-');
             return dashIdx > 0 && dashIdx < Alias.Length - 1
-                && int.TryParse(Alias.AsSpan(0, dashIdx), out var port)
+                && int.TryParse(Alias.AsSpan(dashIdx + 1), out var port)
                 ? port.ToString(CultureInfo.InvariantCulture)
                 : "";
         }

@@ -38,9 +38,10 @@ public class RulesTests
         d.Tags = "client-resetter";
         Assert.False(d.PowerResetAllowed);
 
+        // The alias is "hub-port": the badge shows the port.
+        d.Alias = "3-12";
+        Assert.Equal("12", d.PortNumberDisplay);
         d.Alias = "3-1.2";
-        Assert.Equal("3", d.PortNumberDisplay);
-        d.Alias = "hub-3";
         Assert.Equal("", d.PortNumberDisplay);
         d.Alias = "3-";
         Assert.False(d.HasPortNumber);
