@@ -13,7 +13,6 @@ namespace Fennefen.Gui.Tests;
 /// The program's own DaemonClient and MainWindowViewModel against the stand-in daemon
 /// (stubs/fennefen-daemon), started for each test on a pipe of its own with a small inventory.
 /// </summary>
-[Collection(ProcessStateCollection.Name)]
 public sealed class DaemonStandInTests : IDisposable
 {
     private readonly TempConfigDirs _dirs = new();

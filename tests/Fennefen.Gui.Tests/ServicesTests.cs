@@ -4,17 +4,6 @@ using Xunit;
 
 namespace Fennefen.Gui.Tests;
 
-/// <summary>
-/// Tests that change process-wide state (environment variables, static overrides) run in this
-/// collection, one at a time and apart from every other test.
-/// </summary>
-[CollectionDefinition(Name, DisableParallelization = true)]
-public sealed class ProcessStateCollection
-{
-    public const string Name = "Process-wide state";
-}
-
-[Collection(ProcessStateCollection.Name)]
 public sealed class ServicesTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("fennefen-tests-").FullName;
@@ -26,7 +15,6 @@ public sealed class ServicesTests : IDisposable
             Environment.SetEnvironmentVariable(name, value);
         DriverSwitchMarker.PathOverride = null;
         DriverSwitchMarker.BootIdOverride = null;
-        DaemonClient.HoldForDriverSwitch = false;
         Directory.Delete(_dir, recursive: true);
     }
 
@@ -124,25 +112,5 @@ public sealed class ServicesTests : IDisposable
         var reloaded = new ConfigManager();
         reloaded.Load();
         Assert.Equal("dark", reloaded.Model.ThemePreference);
-    }
-
-    [Fact]
-    public async Task StartAsync_under_HoldForDriverSwitch_does_not_spawn_the_daemon()
-    {
-        string trace = Path.Combine(_dir, "spawned");
-        SetEnv("FENNEFEN_DAEMON", Script("daemon", $"echo \"$@\" > '{trace}'"));
-        SetEnv("FENNEFEN_PIPE_OVERRIDE", null);
-        SetEnv("FENNEFEN_NO_INPROC", "1");
-        DaemonClient.HoldForDriverSwitch = true;
-        var client = new DaemonClient(new ConfigManager());
-
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(3));
-        // Connect-only ends in a cancelled retry loop; on a machine without Windows identities
-        // the per-user pipe name lookup already stops it.
-        try { await client.StartAsync(cts.Token); }
-        catch (Exception ex) when (ex is OperationCanceledException or PlatformNotSupportedException) { }
-        await Task.Delay(500);
-
-        Assert.False(File.Exists(trace));
     }
 }

@@ -25,7 +25,6 @@ internal sealed class FakeServiceController : IServiceController
     public Task<int> InstallAllAsync() => Task.FromResult(1);
 }
 
-[Collection(ProcessStateCollection.Name)]
 public sealed class SettingsWizardTests : IDisposable
 {
     private readonly TempConfigDirs _dirs = new();
