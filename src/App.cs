@@ -323,11 +323,10 @@ public class App : Application
     private void StartMainWindowForMode(IClassicDesktopStyleApplicationLifetime desktop, ConfigManager config, ThemeManager theme, bool hideMain, bool rebootRequired)
     {
         var client = new DaemonClient(config);
-        // Started without awaiting, so the window opens while the client connects; faults of that
-        // task are not observed here.
-        _ = client.StartAsync();
-
         var vm = new MainWindowViewModel(config, client, theme);
+        // Started without awaiting, so the window opens while the client connects; faults of that
+        // task are not observed here. Started once the view model has subscribed to Connected.
+        _ = client.StartAsync();
         vm.RebootRequired = rebootRequired;
         // The banner text is set only while the engine is held for a driver switch.
         if (DaemonClient.HoldForDriverSwitch)
