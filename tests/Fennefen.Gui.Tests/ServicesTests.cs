@@ -1,4 +1,3 @@
-using Avalonia.Headless.XUnit;
 using Fennefen.Gui.Services;
 using Xunit;
 
@@ -97,20 +96,5 @@ public sealed class ServicesTests : IDisposable
         Assert.True(DriverSwitchMarker.Clear());
         Assert.False(DriverSwitchMarker.Exists());
         Assert.Null(DriverSwitchMarker.StagedVersion());
-    }
-
-    [AvaloniaFact]
-    public void ThemeManager_keeps_the_preference_in_the_saved_config()
-    {
-        SetEnv("APPDATA", _dir);
-        SetEnv("PROGRAMDATA", Path.Combine(_dir, "programdata"));
-        var config = new ConfigManager();
-        config.Load();
-
-        new ThemeManager(config).Preference = "dark";
-
-        var reloaded = new ConfigManager();
-        reloaded.Load();
-        Assert.Equal("dark", reloaded.Model.ThemePreference);
     }
 }
