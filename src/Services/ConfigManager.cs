@@ -19,6 +19,8 @@ public sealed class ConfigManager
     public string SystemConfigPath { get; }
 
     private readonly List<string> _rawLines = new();
+    // User servers hidden with disabled = 1: out of the model, written back by Save.
+    private readonly List<ServerModel> _hiddenUserServers = new();
 
     public HashSet<string> LockedKeys { get; } = new(StringComparer.OrdinalIgnoreCase);
     public HashSet<string> SystemServerNames { get; } = new(StringComparer.OrdinalIgnoreCase);
@@ -99,7 +101,8 @@ public sealed class ConfigManager
         Model.HiddenServers.RemoveWhere(IsHideLocked);
 
         // Drop any server entry the user has hidden, so the model matches
-        // what the daemon will actually expose.
+        // what the daemon will actually expose; Save writes them back.
+        _hiddenUserServers.AddRange(Model.Servers.FindAll(s => Model.HiddenServers.Contains(s.Name)));
         Model.Servers.RemoveAll(s => Model.HiddenServers.Contains(s.Name));
     }
 
@@ -128,12 +131,17 @@ public sealed class ConfigManager
             sb.AppendLine();
         }
 
+        // A hidden user server keeps its own section, marked disabled.
+        var servers = new List<ServerModel>(Model.Servers);
+        servers.AddRange(_hiddenUserServers.FindAll(
+            h => Model.HiddenServers.Contains(h.Name) && Model.FindServer(h.Name) == null));
+
         // Hidden servers that aren't also defined elsewhere (i.e. only the
         // system config defines them) still need a user override to forbid
         // exposing them. Synthesise stub `[server.X] disabled=1` sections.
         foreach (var hidden in Model.HiddenServers)
         {
-            if (!Model.Servers.Exists(
+            if (!servers.Exists(
                     s => string.Equals(s.Name, hidden, StringComparison.OrdinalIgnoreCase)))
             {
                 sb.AppendLine($"[server.{hidden}]");
@@ -142,17 +150,23 @@ public sealed class ConfigManager
             }
         }
 
-        foreach (var s in Model.Servers)
+        foreach (var s in servers)
         {
             sb.AppendLine($"[server.{s.Name}]");
+            if (!Model.Servers.Contains(s))
+                sb.AppendLine("disabled = 1");
             sb.AppendLine($"host = {s.Host}");
             if (s.Port != 0 && s.Port != 7676)
                 sb.AppendLine($"port = {s.Port}");
             if (!string.IsNullOrEmpty(s.Pubkey))
                 sb.AppendLine($"pubkey = {CanonicalPubkey(s.Pubkey)}");
+            if (!string.IsNullOrEmpty(s.PubkeyFile))
+                sb.AppendLine($"pubkey_file = {s.PubkeyFile}");
             if (!string.IsNullOrEmpty(s.ClientKeyFile))
                 sb.AppendLine($"client_key_file = {s.ClientKeyFile}");
             sb.AppendLine($"auto_reconnect = {(s.AutoReconnect == true ? 1 : 0)}");
+            if (s.ReconnectIntervalMs != 0)
+                sb.AppendLine($"reconnect_interval_ms = {s.ReconnectIntervalMs}");
             sb.AppendLine();
         }
 

@@ -42,24 +42,29 @@ public class ConfigTests
             "[server.office]\nhost = 127.0.0.1\n[server.lab]\nhost = 127.0.0.1\n[lockdown]\nlocked_keys = server.lab.disabled\n");
         TempConfigDirs.Write(dirs.UserConfig,
             "[server.home]\nhost = localhost\nport = 3240\npubkey = abc\nauto_reconnect = 0\n" +
+            "reconnect_interval_ms = 5000\npubkey_file = home.pub\n" +
+            "[server.spare]\nhost = 127.0.0.1\nport = 3250\ndisabled = 1\n" +
             "[server.office]\ndisabled = 1\n[server.lab]\ndisabled = 1\n" +
             "[gui]\ntheme = dark\nminimize_to_tray = 0\n[plugins]\n; kept as written\nfoo = bar\n");
 
         var first = new ConfigManager();
         first.Load();
         // The administrator locked lab's hide switch, so the user's override is dropped.
-        Assert.Equal(new[] { "office" }, first.Model.HiddenServers);
+        Assert.Equal(new[] { "office", "spare" }, first.Model.HiddenServers.Order());
         first.Save();
 
         var second = new ConfigManager();
         second.Load();
         var home = Assert.Single(second.Model.Servers);
-        Assert.Equal(("home", "localhost", 3240, "abc", false), (home.Name, home.Host, home.Port, home.Pubkey, home.AutoReconnect));
-        Assert.Contains("office", second.Model.HiddenServers);
+        Assert.Equal(("home", "localhost", 3240, "abc", false, 5000, "home.pub"),
+            (home.Name, home.Host, home.Port, home.Pubkey, home.AutoReconnect, home.ReconnectIntervalMs, home.PubkeyFile));
+        Assert.Equal(new[] { "office", "spare" }, second.Model.HiddenServers.Order());
         Assert.Equal("dark", second.Model.ThemePreference);
         Assert.False(second.Model.MinimizeToTray);
         var text = File.ReadAllText(dirs.UserConfig);
         Assert.Contains("[plugins]\n; kept as written\nfoo = bar", text.Replace("\r\n", "\n"));
+        // The hidden server keeps its own settings.
+        Assert.Contains("[server.spare]\ndisabled = 1\nhost = 127.0.0.1\nport = 3250", text.Replace("\r\n", "\n"));
         Assert.True(second.IsHideLocked("lab"));
         Assert.False(second.HideIfSystemServer("lab"));
     }
