@@ -312,8 +312,10 @@ public sealed class DaemonApi : IDaemonApi
         if (v.ValueKind == JsonValueKind.String)
         {
             string s = v.GetString() ?? "";
-            if (s.StartsWith("0x") || s.StartsWith("0X")) s = s[2..];
-            if (int.TryParse(s, System.Globalization.NumberStyles.HexNumber, null, out int n)
+            bool hex = s.StartsWith("0x") || s.StartsWith("0X");
+            if (hex) s = s[2..];
+            if (int.TryParse(s, hex ? System.Globalization.NumberStyles.HexNumber
+                                    : System.Globalization.NumberStyles.None, null, out int n)
                 && n >= 0 && n <= 0xFFFF)
                 return n.ToString("x4");
             return s.ToLowerInvariant();

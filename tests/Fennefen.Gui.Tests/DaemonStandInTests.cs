@@ -30,7 +30,7 @@ public sealed class DaemonStandInTests : IDisposable
                 { "busid": "1-1", "vid": "0x0483", "pid": "0x374b", "manufacturer": "STMicroelectronics",
                   "product": "ST-LINK/V2.1", "serial": "0668FF30", "alias": "1-3", "tags": "client-reset",
                   "name": "Bench board A" },
-                { "busid": "1-2", "vid": 1027, "pid": 24577, "manufacturer": "FTDI", "product": "FT232R USB UART",
+                { "busid": "1-2", "vid": 1027, "pid": "24577", "manufacturer": "FTDI", "product": "FT232R USB UART",
                   "serial": "A50285BI", "alias": "1-4", "tags": "", "name": "" } ] } }
             """);
         // The test project references the stand-in, so it is built beside this assembly.
@@ -135,7 +135,7 @@ public sealed class DaemonStandInTests : IDisposable
             (card.Vid, card.Pid, card.Serial, card.Manufacturer, card.Product, card.Alias, card.Tags, card.Name));
         Assert.Equal(("bench", true, false, ""), (card.ServerName, card.HandoverSupported, card.InUseRemotely, card.HolderName));
         var uart = vm.Devices.Single(d => d.Busid == "1-2");
-        Assert.Equal(("0403", "6001"), (uart.Vid, uart.Pid));  // sent as JSON numbers
+        Assert.Equal(("0403", "6001"), (uart.Vid, uart.Pid));  // sent as a JSON number and a decimal string
 
         await card.AttachCommand.ExecuteAsync(null);
         await Until(() => card.Attached && !card.IsBusy);
