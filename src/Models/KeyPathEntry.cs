@@ -6,5 +6,5 @@ public sealed class KeyPathEntry
 
     public string Label { get; init; } = "";
     public string Path { get; init; } = "";
-    public bool IsInherited { init => _isInherited = value; }
+    public bool IsInherited { get => _isInherited; init => _isInherited = value; }
 }

@@ -1548,6 +1548,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                         && eEl.ValueKind == System.Text.Json.JsonValueKind.Number
                         ? eEl.GetInt32() : 0;
                     if (string.IsNullOrEmpty(busid)) break;
+                    string? server = p.TryGetProperty("server", out var sEl) ? sEl.GetString() : null;
                     if (errors >= 10)
                     {
                         StatusText = L.F("Status_StalledLong", busid, errors);
@@ -1561,7 +1562,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     // Recovery clears only our stall line, and only on the
                     // server that reported it.
                     _stallStatusBusid = busid;
-                    _stallStatusServer = SelectedServer?.Name;
+                    _stallStatusServer = string.IsNullOrEmpty(server) ? SelectedServer?.Name : server;
                     _stallStatusText = StatusText;
                     break;
                 }
@@ -1569,10 +1570,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 case "device_recovered":
                 {
                     var busid = p.TryGetProperty("server_busid", out var bEl) ? bEl.GetString() : null;
+                    var server = p.TryGetProperty("server", out var sEl) ? sEl.GetString() : null;
                     if (!string.IsNullOrEmpty(busid))
                     {
-                        ClearStallStatus(SelectedServer?.Name, busid);
-                        StatusText = L.F("Status_RespondingAgain", busid);
+                        var before = StatusText;
+                        ClearStallStatus(string.IsNullOrEmpty(server) ? SelectedServer?.Name : server, busid);
+                        // Only our own stall line gives way; ClearStallStatus changed it.
+                        if (StatusText != before)
+                            StatusText = L.F("Status_RespondingAgain", busid);
                         Toast.ShowSuccess(L.F("Toast_Recovered", busid));
                     }
                     break;

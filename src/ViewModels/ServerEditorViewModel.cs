@@ -126,6 +126,9 @@ public sealed partial class ServerEditorViewModel : ObservableObject
             int colon = content.IndexOf(':');
             if (colon >= 0)
                 content = content[(colon + 1)..].TrimStart();
+            // OpenSSH form: key type, then base64, then comment.
+            if (content.StartsWith("ssh-") && content.Contains(' '))
+                content = content[content.IndexOf(' ')..].TrimStart();
             int end = 0;
             while (end < content.Length && !Char.IsWhiteSpace(content[end])) end++;
             LoadedPubkey = content[..end];

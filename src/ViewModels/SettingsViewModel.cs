@@ -266,7 +266,8 @@ public sealed partial class SettingsViewModel : ObservableObject
     private async Task SwitchModeAsync(string newMode)
     {
         IsWorking = true;
-        try { await _svc.SetModeAsync(newMode); } catch { }
+        try { await _svc.SetModeAsync(newMode); }
+        catch (Exception ex) { Fennefen.Gui.Services.Logger.LogException("SwitchMode", ex); }
         finally { IsWorking = false; }
         await RefreshStatusAsync();
     }
@@ -289,7 +290,7 @@ public sealed partial class SettingsViewModel : ObservableObject
                 catch (Exception ex) { Fennefen.Gui.Services.Logger.LogException("StartDaemon", ex); }
             }
         }
-        catch { }
+        catch (Exception ex) { Fennefen.Gui.Services.Logger.LogException("StartService", ex); }
         finally { IsWorking = false; }
         await RefreshStatusAsync();
     }
@@ -355,7 +356,7 @@ public sealed partial class SettingsViewModel : ObservableObject
                 catch (Exception ex) { Fennefen.Gui.Services.Logger.LogException("QuitDaemon", ex); }
             }
         }
-        catch { }
+        catch (Exception ex) { Fennefen.Gui.Services.Logger.LogException("StopService", ex); }
         finally { IsWorking = false; }
         await RefreshStatusAsync();
     }

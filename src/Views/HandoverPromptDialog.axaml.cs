@@ -38,6 +38,7 @@ public partial class HandoverPromptDialog : Window
         _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         _timer.Tick += OnTick;
         _timer.Start();
+        Closed += (_, _) => StopTimer();
     }
 
     private void OnTick(object? sender, EventArgs e)
