@@ -9,7 +9,7 @@ public class LocalizationTests
     // Files that stay out of the build (README): their keys do not count.
     private static readonly string[] Repeats =
     {
-        "Program.2.cs", "App.axaml.cs", "App.2.axaml", "DaemonClient.2.cs", "FriendlyErrors.2.cs",
+        "Program.2.cs", "App.axaml.cs", "DaemonClient.2.cs", "FriendlyErrors.2.cs",
         "DriverInstaller.2.cs", "Colors.axaml.cs",
     };
 
