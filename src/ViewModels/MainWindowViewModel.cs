@@ -688,7 +688,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     /// <summary>
     /// Builds a SettingsViewModel that shares the same config and theme services.
-    /// Called by MainWindow.axaml.cs when the user clicks the Settings gear.
+    /// Called by MainWindow.cs when the user clicks the Settings gear.
     /// </summary>
     public SettingsViewModel CreateSettingsViewModel() =>
         new(_config, _theme, _daemon as DaemonClient);
@@ -781,7 +781,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             }
 
             // An alias change on a cached card moves it to another hub group.
-            bool aliasOrTagsChanged = false;
+            bool aliasChanged = false;
 
             // No Devices.Clear() in this success path. Mutate the existing
             // collection so cached cards stay visible if a future refresh fails.
@@ -794,7 +794,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 if (freshByBusid.TryGetValue(card.Busid, out var fresh))
                 {
                     if (!string.Equals(card.Alias, fresh.Alias, StringComparison.Ordinal))
-                        aliasOrTagsChanged = true;
+                        aliasChanged = true;
                     UpdateDeviceInPlace(card, fresh);
                     card.Attached = _attached.IsHeld(card.ServerName, card.Busid);
                     freshByBusid.Remove(card.Busid);
@@ -822,7 +822,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 Devices.Add(d);
             }
 
-            if (aliasOrTagsChanged) RegroupDevices();
+            if (aliasChanged) RegroupDevices();
 
             // _lastSuccessServer is read by the error handler below to decide
             // whether to keep cached devices or escalate to the fatal error.
@@ -1033,8 +1033,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         catch (Exception ex)
         {
             Logger.LogException("DoHandoverRequestAsync", ex);
-            var name = d.DisplayName;
-            Toast.ShowError(FriendlyErrors.Map(ex, L.F("Handover_RequestFailed", name)));
+            Toast.ShowError(FriendlyErrors.Map(ex, L.F("Handover_RequestFailed", d.DisplayName)));
         }
     }
 
@@ -1833,30 +1832,30 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // clear the card on the dispatcher if the daemon holds no slot.
             if (inUse == 0 && card.Attached)
             {
-                var popServer = server;
-                var popBusid = busid;
+                var verifyServer = server;
+                var verifyBusid = busid;
                 _ = Task.Run(async () =>
                 {
                     try
                     {
                         var still = await _api.ListAttachmentsAsync();
                         bool held = still != null && still.Any(a =>
-                            a.Busid == popBusid
-                            && (string.IsNullOrEmpty(a.Server) || string.IsNullOrEmpty(popServer)
-                                || a.Server == popServer));
+                            a.Busid == verifyBusid
+                            && (string.IsNullOrEmpty(a.Server) || string.IsNullOrEmpty(verifyServer)
+                                || a.Server == verifyServer));
                         if (held)
                         {
-                            Logger.Log("device_state_changed in_use=0 for {0} ignored — daemon still holds the slot (stale server broadcast)", popBusid);
+                            Logger.Log("device_state_changed in_use=0 for {0} ignored — daemon still holds the slot (stale server broadcast)", verifyBusid);
                             return;
                         }
                         await Dispatcher.UIThread.InvokeAsync(() =>
                         {
-                            var c = FindDevice(popBusid, popServer);
+                            var c = FindDevice(verifyBusid, verifyServer);
                             if (c is not null && c.Attached)
                             {
-                                Logger.Log("device_state_changed in_use=0 for {0}: daemon holds no slot — clearing Attached", popBusid);
+                                Logger.Log("device_state_changed in_use=0 for {0}: daemon holds no slot — clearing Attached", verifyBusid);
                                 c.Attached = false;
-                                _attached.MarkReleased(popServer, popBusid);
+                                _attached.MarkReleased(verifyServer, verifyBusid);
                             }
                         });
                     }
@@ -1898,8 +1897,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             return;
         }
 
-        var prompt = HandoverPromptHandler;
-        if (prompt is null) return;
+        if (HandoverPromptHandler is null) return;
         _handoverQueue.Enqueue(new PendingHandover(
             server, busid, requester, name ?? busid,
             DateTime.UtcNow.AddMilliseconds(timeoutMs)));
