@@ -106,7 +106,7 @@ namespace Fennefen.Gui.Services
             // The temp file sits in the same directory as the marker, so the File.Move below is a
             // rename within one directory.
             string tempFile = System.IO.Path.Combine(Dir, ".pending-" + Guid.NewGuid().ToString("N"));
-            bool published = false;
+            bool tempFileExists = false;
             try
             {
                 using (var stream = MarkerPathSecurity.CreateNewMarker(tempFile))
@@ -114,7 +114,7 @@ namespace Fennefen.Gui.Services
                     // From here the temp file exists. The flag stays true until the rename
                     // succeeds, so the finally block deletes a partly written temp file on any
                     // failure.
-                    published = true;
+                    tempFileExists = true;
                     using (var writer = new StreamWriter(stream, new System.Text.UTF8Encoding(false), 1024, leaveOpen: true))
                     {
                         writer.Write(contents);
@@ -127,11 +127,11 @@ namespace Fennefen.Gui.Services
                 // Overwrites any existing marker, so the old content is replaced as a whole rather
                 // than merged.
                 File.Move(tempFile, Path, true);
-                published = false;
+                tempFileExists = false;
             }
             finally
             {
-                if (published) File.Delete(tempFile);
+                if (tempFileExists) File.Delete(tempFile);
             }
         }
 
