@@ -35,7 +35,7 @@ public class App : Application
 
     // Set by the GUI's Up▾ menu Shutdown / tray Quit. Takes precedence over
     // MinimizeToTrayEnabled in the X-close handler so the menu shutdown option
-    // actually exits the engine even when minimize-to-tray is on (PER-27).
+    // actually exits the engine even when minimize-to-tray is on.
     public static bool ShutdownRequested { get; private set; }
 
     /// <summary>Initiates a clean application exit (X close when minimize-to-tray
@@ -80,7 +80,7 @@ public class App : Application
             // the GUI owns.
             LogonAutostart.MigrateLegacy();
 
-            // PER-48: load + apply the saved language before any window is
+            // Load + apply the saved language before any window is
             // constructed, so the main window and Settings dialog open in the
             // saved language instead of the host default.
             var earlyConfig = new ConfigManager();
@@ -208,11 +208,11 @@ public class App : Application
     /// <summary>
     /// True only while the marker exists and health is not Ok.
     /// </summary>
-    private static bool DriverSwitchPending(VhciHealth a) =>
-        DriverSwitchMarker.Exists() && a != VhciHealth.Ok;
+    private static bool DriverSwitchPending(VhciHealth health) =>
+        DriverSwitchMarker.Exists() && health != VhciHealth.Ok;
 
     /// <summary>
-    /// PER-62: Wires the taskbar tray icon. Left-click restores the main window
+    /// Wires the taskbar tray icon. Left-click restores the main window
     /// via <see cref="ShowAndFocus"/>. Context menu: Show, Settings, Quit. Sets
     /// <see cref="MinimizeToTrayEnabled"/> to false if TrayIcons is unexpectedly
     /// empty so close-and-quit fallback kicks in (never hide without a visible
@@ -275,12 +275,11 @@ public class App : Application
     }
 
     /// <summary>
-    /// PER-62: Restores, activates, and focus-steals the given window. Makes it
+    /// Restores, activates, and focus-steals the given window. Makes it
     /// the lifetime's MainWindow if none is set yet.
     /// </summary>
     private static void ShowAndFocus(Window win)
     {
-        var target = win;
         // Posted to the UI thread because callers include the pipe listener running on a
         // thread-pool task.
         Dispatcher.UIThread.Post(() =>
@@ -288,22 +287,22 @@ public class App : Application
             // A window that started hidden under --tray becomes MainWindow on its first show here.
             if (Avalonia.Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime d && d.MainWindow is null)
             {
-                d.MainWindow = target;
+                d.MainWindow = win;
             }
-            if (target.WindowState == WindowState.Minimized)
-                target.WindowState = WindowState.Normal;
-            if (!target.IsVisible)
-                target.Show();
-            target.Activate();
+            if (win.WindowState == WindowState.Minimized)
+                win.WindowState = WindowState.Normal;
+            if (!win.IsVisible)
+                win.Show();
+            win.Activate();
             // Setting Topmost and clearing it at once raises the window above others without
             // leaving it pinned on top.
-            target.Topmost = true;
-            target.Topmost = false;
+            win.Topmost = true;
+            win.Topmost = false;
         });
     }
 
     /// <summary>
-    /// PER-76: Bring the main window to foreground when a second GUI instance was
+    /// Bring the main window to foreground when a second GUI instance was
     /// launched (Start Menu / Task Manager double-click while the tray hide-flow is
     /// holding the engine running in the background). Falls back to the cached
     /// main window if the lifetime has no MainWindow yet.
@@ -341,7 +340,7 @@ public class App : Application
         if (hideMain && MinimizeToTrayEnabled)
         {
             Logger.Log("Startup: --tray — main window starts hidden (engine runs; window opens from the tray icon or a second GUI launch)");
-            // PER-76: main window handle NOT set until the user explicitly opens it.
+            // Main window handle NOT set until the user explicitly opens it.
             // That prevents lifetime-shutdown dispose from firing before the user sees
             // the window. ShowAndFocus sets it when the window is first shown.
         }
@@ -355,7 +354,7 @@ public class App : Application
         desktop.ShutdownRequested += (_, _) =>
         {
             client.Dispose();
-            // baseline-e3e92f3: belt-and-suspenders — also save when a shutdown
+            // Belt-and-suspenders — also save when a shutdown
             // is requested outside the titlebar X close path (e.g. if dispose
             // gets swallowed by Avalonia's internal shutdown routine.
             config.Save();

@@ -18,7 +18,7 @@ namespace Fennefen.Gui;
 
 internal static class Program
 {
-    /// <summary>PER-14: per-Windows-user mutex name so Terminal Services / domain
+    /// <summary>Per-Windows-user mutex name so Terminal Services / domain
     /// machines don't see a single mutex blocking everyone after the first login.
     /// Shared between Main (main instance name claim) and StartSingletonListener
     /// (named pipe on a second launch) so the two namespaces always agree.</summary>
@@ -47,7 +47,7 @@ internal static class Program
     [STAThread]
     public static void Main(string[] args)
     {
-        // PER-17: lightweight one-shot modes run before singleton + logger.
+        // Lightweight one-shot modes run before singleton + logger.
         // --initialize-user and --restore-user-autostart exit with 0 on
         // success and 1 on failure.
         if (Array.IndexOf(args, "--initialize-user") >= 0)
@@ -59,7 +59,7 @@ internal static class Program
         Logger.Init();
         Logger.Log("Main: argv = [{0}]", string.Join(", ", args));
 
-        // PER-28: app install/uninstall modes and driver modes are dispatched
+        // App install/uninstall modes and driver modes are dispatched
         // through the GUI executable and exit with the installer's result.
         foreach (var arg in args)
         {
@@ -88,7 +88,7 @@ internal static class Program
                 Environment.Exit(DriverInstaller.Run(drvVerb));
         }
 
-        // --- PER-14 singleton -------------------------------------------------
+        // --- singleton --------------------------------------------------------
         // Match by mutex name rather than process name.
         System.Threading.Mutex? mutex = null;
         // If the constructor throws, mutex stays null and this instance carries on as the only
@@ -161,11 +161,11 @@ internal static class Program
             // Runs on the main thread that acquired the mutex, which ReleaseMutex requires; when
             // creation failed, mutex is null and this is skipped.
             mutex?.ReleaseMutex();
-            (mutex as IDisposable)?.Dispose();
+            mutex?.Dispose();
         }
     }
 
-    /// <summary>PER-14: minimal local IPC so a second launch doesn't fail with
+    /// <summary>Minimal local IPC so a second launch doesn't fail with
     /// an obscure "cannot connect to daemon" toast — instead the running window
     /// comes to front.</summary>
     private static void StartSingletonListener()
@@ -195,7 +195,7 @@ internal static class Program
                     var msg = n > 0 ? Encoding.UTF8.GetString(buf, 0, n).Trim() : "";
                     Logger.Log("Singleton: ping received ({0} bytes): '{1}'", n, msg);
                     // Second-instance launch handed off via pipe — restore & focus.
-                    // PER-76: same restore path as the tray.
+                    // Same restore path as the tray.
                     App.ShowMainWindowFromTray();
                 }
                 catch (Exception ex)

@@ -6,6 +6,6 @@ public enum ToastKind
     Error,
     Info,
     /// <summary>A USB device was plugged in / pulled while the GUI was detached from the daemon —
-    /// the ONLY condition that arms the (otherwise silent) detached device alert. (D-176)</summary>
+    /// the ONLY condition that arms the (otherwise silent) detached device alert.</summary>
     Detached
 }
