@@ -8,11 +8,11 @@ public static class L
 {
     private static readonly ResourceManager Rm = new("Fennefen.Gui.Localization.Strings", typeof(L).Assembly);
 
-    public static string T(string en) =>
-        Rm.GetString(en, CultureInfo.CurrentUICulture) ?? en;
+    public static string T(string key) =>
+        Rm.GetString(key, CultureInfo.CurrentUICulture) ?? key;
 
-    public static string F(string en, params object[] args) =>
-        string.Format(CultureInfo.CurrentCulture, T(en), args);
+    public static string F(string key, params object[] args) =>
+        string.Format(CultureInfo.CurrentCulture, T(key), args);
 
     /// <summary>Явный код <c>en</c> / <c>ru</c> → культура UI по умолчанию и текущего потока; иное значение ничего не меняет.</summary>
     public static void ApplyLanguage(string languageCode)

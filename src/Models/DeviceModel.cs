@@ -67,7 +67,7 @@ public sealed partial class DeviceModel : ObservableObject
     /// Who holds the device when that is known, otherwise a plain "in use elsewhere".
     /// </summary>
     public string InUseStatusText => !string.IsNullOrWhiteSpace(HolderName)
-        ? Localization.L.F("Main_InUseBy", HolderName!)
+        ? Localization.L.F("Main_InUseBy", HolderName)
         : Localization.L.T("Main_InUseElsewhere");
 
     [ObservableProperty]
@@ -339,8 +339,7 @@ public sealed partial class DeviceModel : ObservableObject
             return;
         }
 
-        var cur = _busyCts;
-        if (cur is null)
+        if (_busyCts is null)
         {
             return;
         }
@@ -690,14 +689,14 @@ public sealed partial class DeviceModel : ObservableObject
                     // Recompute from the current stamp on every pass: a fresh
                     // attachment during the wait restarts the count.
                     var stampUtc = AttachedSinceUtc ?? since.Value;
-                    var oldestRemaining = MinAgeBeforeDetach - (DateTime.UtcNow - stampUtc);
-                    if (oldestRemaining <= TimeSpan.Zero)
+                    var remaining = MinAgeBeforeDetach - (DateTime.UtcNow - stampUtc);
+                    if (remaining <= TimeSpan.Zero)
                     {
                         break;
                     }
 
-                    await Task.Delay(oldestRemaining < TimeSpan.FromMilliseconds(100)
-                        ? oldestRemaining
+                    await Task.Delay(remaining < TimeSpan.FromMilliseconds(100)
+                        ? remaining
                         : TimeSpan.FromMilliseconds(100));
                 }
 

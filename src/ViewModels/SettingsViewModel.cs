@@ -426,7 +426,7 @@ public sealed partial class SettingsViewModel : ObservableObject
 
     // The indices/expected strings for the language combo — kept here so tests
     // can verify the ↔ property mapping without touching the View. Must stay
-    // in sync with LanguageCombo.Items order in SettingsView.xaml.
+    // in sync with LanguageCombo.Items order in SettingsWindow.axaml.
     public int LanguageIndex
     {
         get => Language switch { "en" => 1, "ru" => 2, _ => 0 };
@@ -449,7 +449,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     }
 
     /// <summary>And for the verbosity combo — same pattern. Used by
-    /// <see cref="SettingsView"/>'s LevelCombo.</summary>
+    /// <see cref="SettingsWindow"/>'s LogLevelCombo.</summary>
     public int LogLevelIndex
     {
         get => LogLevel switch { "debug" => 1, "trace" => 2, _ => 0 };
