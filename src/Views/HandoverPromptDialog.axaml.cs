@@ -8,8 +8,8 @@ using Fennefen.Gui.Localization;
 namespace Fennefen.Gui.Views;
 
 /// <summary>
-/// YES/NO prompt shown when a handover to another application is requested
-/// for a step that cannot run here.
+/// YES/NO prompt shown when another client asks for a device attached here
+/// (a handover request).
 /// Auto-denies after the provided timeout so the caller never waits forever.
 /// </summary>
 public partial class HandoverPromptDialog : Window
@@ -19,14 +19,14 @@ public partial class HandoverPromptDialog : Window
 
     public HandoverPromptDialog() => AvaloniaXamlLoader.Load(this);
 
-    public HandoverPromptDialog(string reason, string step, int timeoutMs)
+    public HandoverPromptDialog(string requester, string deviceName, int timeoutMs)
         : this()
     {
         Title = L.T("Handover_PromptTitle");
 
         this.FindControl<TextBlock>("TitleText")!.Text = L.T("Handover_PromptTitle");
 
-        this.FindControl<TextBlock>("MessageText")!.Text = L.F("Handover_PromptBody", reason, step);
+        this.FindControl<TextBlock>("MessageText")!.Text = L.F("Handover_PromptBody", requester, deviceName);
 
         this.FindControl<Button>("ApproveButton")!.Content = L.T("Handover_Approve");
 

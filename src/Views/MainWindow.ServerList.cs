@@ -5,7 +5,7 @@ using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
-using Avalonia.Media.Immutable;
+using Avalonia.Media;
 using Fennefen.Gui.Localization;
 
 namespace Fennefen.Gui.Views;
@@ -16,7 +16,7 @@ public partial class MainWindow : Window
     {
         var grid = new Grid
         {
-            Background = new ImmutableSolidColorBrush(0x00FFFFFFu)
+            Background = Brushes.Transparent
         };
 
         var menu = new ContextMenu();

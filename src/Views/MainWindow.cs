@@ -81,7 +81,7 @@ public partial class MainWindow : Window
         // Close-to-tray turned off in the settings: [X] is a real close.
         if (!App.MinimizeToTrayEnabled) return;
 
-        ((System.ComponentModel.CancelEventArgs)e).Cancel = true;
+        e.Cancel = true;
         Hide();
     }
 
@@ -215,12 +215,12 @@ public partial class MainWindow : Window
             return (fromMenu, vmRoot);
 
         // Fallback: the host control of the context menu carries the row DataContext.
-        var ancestor = (mi as ILogical)?.FindLogicalAncestorOfType<ContextMenu>();
+        var ancestor = mi.FindLogicalAncestorOfType<ContextMenu>();
         if (ancestor?.PlacementTarget is Control host)
             if (host.DataContext is ServerListItem fromHost)
                 return (fromHost, vmRoot);
 
-        var contextMenu = (mi as Visual)?.FindAncestorOfType<ContextMenu>();
+        var contextMenu = mi.FindAncestorOfType<ContextMenu>();
         if (contextMenu?.PlacementTarget is Control hostVisual)
             if (hostVisual.DataContext is ServerListItem fromHostVisual)
                 return (fromHostVisual, vmRoot);
@@ -264,9 +264,9 @@ public partial class MainWindow : Window
         var mainVm = DataContext as MainWindowViewModel;
         if (mainVm is null) return;
         // Show the prefill cache command for the targeted device in a modal.
-        var configString = mainVm.FormatPrefillCacheCommand(device);
+        var commandLine = mainVm.FormatPrefillCacheCommand(device);
 
-        var dialog = new PrefillCacheDialog(configString);
+        var dialog = new PrefillCacheDialog(commandLine);
         await dialog.ShowDialog(this);
     }
 }

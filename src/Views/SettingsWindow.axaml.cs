@@ -34,8 +34,8 @@ public partial class SettingsWindow : Window
             await vm.RestartServiceCommand.ExecuteAsync(null);
     }
 
-    internal static string SelectedLanguageCode(System.Globalization.CultureInfo installed) =>
-        installed.TwoLetterISOLanguageName == "ru" ? "ru" : "en";
+    internal static string SelectedLanguageCode(System.Globalization.CultureInfo culture) =>
+        culture.TwoLetterISOLanguageName == "ru" ? "ru" : "en";
 
     private async void OnLanguageSelectionChanged(object? sender, SelectionChangedEventArgs e)
     {
