@@ -26,8 +26,7 @@ public sealed class DaemonApi : IDaemonApi
         if (root.TryGetProperty("servers", out var strElt) && strElt.ValueKind == JsonValueKind.String)
         {
             using var nested = JsonDocument.Parse(strElt.GetString()!);
-            var arr = nested.RootElement.EnumerateArray();
-            foreach (var s in arr)
+            foreach (var s in nested.RootElement.EnumerateArray())
             {
                 list.Add(new ServerStatusDto
                 {

@@ -376,7 +376,7 @@ internal static partial class DriverInstaller
                 EnsureMarkerDirAcl();
                 // Rewrites the marker with the first INF's embedded version and keeps the existing
                 // re-selection flag, so only the version is refreshed.
-                DriverSwitchMarker.Write(((object)EmbeddedDriverVer(DriverInfs[0]))?.ToString() ?? "",
+                DriverSwitchMarker.Write(EmbeddedDriverVer(DriverInfs[0])?.ToString() ?? "",
                     DriverSwitchMarker.ReinstallFlagged());
             }
             catch (Exception ex)

@@ -38,9 +38,9 @@ public interface IDaemonApi
         CancellationToken ct = default);
 
     // Runtime add/remove of remote servers.
-    Task AddServerAsync(string key, string name, int port, string? description,
-        string? alias = null, bool signed = true, CancellationToken ct = default);
-    Task RemoveServerAsync(string key, CancellationToken ct = default);
+    Task AddServerAsync(string name, string host, int port, string? pubkey,
+        string? clientKeyFile = null, bool autoReconnect = true, CancellationToken ct = default);
+    Task RemoveServerAsync(string name, CancellationToken ct = default);
 
     Task<string> SaveConfigAsync(CancellationToken ct = default);
 
